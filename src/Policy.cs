@@ -310,7 +310,7 @@ namespace DeepSeekTray
         /// </summary>
         public bool IsChecking { get { return Interlocked.CompareExchange(ref busy, 0, 0) != 0; } }
 
-        public PolicyClient() : this(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DeepSeekPrimetime"), ReadPublicKey(), FeedUrl) { }
+        public PolicyClient() : this(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DeepSeekPrimetime"), ReadPublicKey(), Environment.GetEnvironmentVariable("DEEPSEEK_PRIMETIME_FEED_URL") ?? FeedUrl) { }
         public PolicyClient(string directory, string key, string url)
         {
             cachePath = Path.Combine(directory, "policy.json");

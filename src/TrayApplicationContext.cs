@@ -42,12 +42,13 @@ namespace DeepSeekTray
             statusHeader = new ToolStripMenuItem("Checking pricing…") { Enabled = false };
             menu.Items.Add(statusHeader);
             menu.Items.Add(new ToolStripSeparator());
-            menu.Items.Add("Show pricing & schedule", null, delegate { ShowDetails(); });
+            menu.Items.Add("Show pricing && schedule", null, delegate { ShowDetails(); });
             check = new ToolStripMenuItem("Check for pricing updates", null, delegate { CheckPolicy(); });
             menu.Items.Add(check);
             startup = new ToolStripMenuItem("Start with Windows", null, ToggleStartup) { Checked = IsStartupEnabled() };
             menu.Items.Add(startup);
-            menu.Items.Add("View official DeepSeek pricing", null, delegate { try { Process.Start("https://api-docs.deepseek.com/quick_start/pricing/"); } catch { } });
+            // Mono on Linux no longer hands a URL to the desktop's opener, so xdg-open is asked next.
+            menu.Items.Add("View official DeepSeek pricing", null, delegate { try { Process.Start("https://api-docs.deepseek.com/quick_start/pricing/"); } catch { try { Process.Start("xdg-open", "https://api-docs.deepseek.com/quick_start/pricing/"); } catch { } } });
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("Exit DeepSeek Primetime", null, delegate { ExitThread(); });
             notifyIcon.ContextMenuStrip = menu;
