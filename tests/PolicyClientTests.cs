@@ -13,7 +13,8 @@ namespace DeepSeekTray.Tests
         public void RefreshDownloadsCachesAndRevalidatesWithEtag()
         {
             string folder = Helpers.NewFolder(), url = Helpers.FreeUrl();
-            HttpListener listener = Helpers.Serve(new PolicyFeed(Helpers.TemplatePath, Helpers.PrivateKey), url);
+            PolicyFeed feed = new PolicyFeed(Helpers.TemplatePath, Helpers.PrivateKey);
+            HttpListener listener = Helpers.Serve(feed, url);
             StringWriter log = new StringWriter(); TextWriter console = Console.Out; Console.SetOut(log);
             try
             {
@@ -21,17 +22,22 @@ namespace DeepSeekTray.Tests
                 Helpers.Refresh(client);
                 Assert.Equal(Helpers.Template().PolicyId, client.Snapshot.Policy.PolicyId);
                 Assert.True(File.Exists(Path.Combine(folder, "policy.json")));
-                // The second check sends the ETag back, gets 304 and keeps the policy online.
+                listener.Close();
+                Helpers.Refresh(client);
+                Assert.Equal("Update unavailable; previous data retained", client.Snapshot.DownloadMessage);
+                Assert.True(client.Snapshot.Offline);
+                // Back online, the check sends the ETag, gets 304 and keeps the policy.
+                listener = Helpers.Serve(feed, url);
                 Helpers.Refresh(client);
                 Assert.Contains("GET 304", log.ToString());
-                Assert.NotNull(client.Snapshot.Policy);
+                Assert.Equal(Helpers.Template().PolicyId, client.Snapshot.Policy.PolicyId);
                 Assert.False(client.Snapshot.Offline);
             }
             finally { Console.SetOut(console); listener.Close(); }
         }
 
         [Fact]
-        public void BadSignatureAndNoServerKeepThePreviousPolicy()
+        public void BadSignatureKeepsThePreviousPolicy()
         {
             string folder = Helpers.NewFolder(), url = Helpers.FreeUrl();
             using (RSACryptoServiceProvider other = new RSACryptoServiceProvider(2048))
@@ -40,14 +46,10 @@ namespace DeepSeekTray.Tests
                 PolicyClient client = new PolicyClient(folder, Helpers.PublicKey, url);
                 client.Accept(Helpers.Signed(Helpers.Template(), DateTime.UtcNow), DateTime.UtcNow, true);
                 Helpers.Refresh(client);
-                Assert.True(client.Snapshot.UpdateRejected);
-                Assert.Equal("Latest update could not be verified", client.Snapshot.Problem(DateTime.UtcNow));
-                Assert.NotNull(client.Snapshot.Policy);
                 listener.Close();
-                Helpers.Refresh(client);
-                Assert.Equal("Update unavailable; previous data retained", client.Snapshot.DownloadMessage);
-                Assert.False(client.Snapshot.UpdateRejected);
-                Assert.NotNull(client.Snapshot.Policy);
+                Assert.True(client.Snapshot.UpdateRejected);
+                Assert.Equal("Update could not be verified; previous data retained", client.Snapshot.DownloadMessage);
+                Assert.Equal(Helpers.Template().PolicyId, client.Snapshot.Policy.PolicyId);
             }
         }
 

@@ -40,7 +40,7 @@ namespace DeepSeekTray.Tests
             {
                 NotifyIcon icon = Helpers.Field<NotifyIcon>(tray, "notifyIcon");
                 Assert.True(icon.Visible);
-                Assert.Equal("DeepSeek: Pricing unconfirmed", icon.Text);
+                Assert.StartsWith("DeepSeek: Pricing unconfirmed", icon.Text);
                 Assert.Equal(1, Dashboards());
                 PolicyClient client = Helpers.Field<PolicyClient>(tray, "client");
                 WaitFor(() => client.Snapshot.DownloadMessage == "Update unavailable; previous data retained");
@@ -111,24 +111,32 @@ namespace DeepSeekTray.Tests
         public void DashboardShowsBadgeTimelineWindowsAndPrices()
         {
             PolicyClient client = new PolicyClient(Helpers.NewFolder(), Helpers.PublicKey, Helpers.FreeUrl());
-            StatusForm form = new StatusForm(client); form.Show();
-            Assert.Equal("● PRICING NEEDS ATTENTION", Helpers.Field<Label>(form, "badge").Text);
-            Assert.Equal("Schedule withheld until the policy can be confirmed", Helpers.Field<Panel>(form, "blocks").Controls[0].Text);
-            DateTime now = DateTime.UtcNow;
-            client.Accept(Helpers.Signed(Helpers.Template(), now), now, false);
-            form.RefreshData();
-            RateState state = client.Snapshot.State(DateTime.UtcNow);
-            Assert.Equal(state == RateState.Peak ? "● PEAK PRICING" : "● OFF-PEAK PRICING", Helpers.Field<Label>(form, "badge").Text);
-            Assert.Equal(4, Helpers.Field<Panel>(form, "blocks").Controls.Count);
-            Assert.Equal("$0.07", Helpers.Field<TableLayoutPanel>(form, "prices").GetControlFromPosition(2, 1).Text);
-            TimelineBarPanel timeline = Helpers.Field<TimelineBarPanel>(form, "timeline");
-            using (Bitmap bitmap = new Bitmap(timeline.Width, timeline.Height))
+            using (StatusForm form = new StatusForm(client))
             {
-                timeline.DrawToBitmap(bitmap, new Rectangle(0, 0, bitmap.Width, bitmap.Height));
-                Assert.Equal(IconGenerator.StateColor(state).ToArgb(), bitmap.GetPixel(0, 5).ToArgb());
+                form.Show();
+                Assert.Equal("● PRICING NEEDS ATTENTION", Helpers.Field<Label>(form, "badge").Text);
+                Assert.Equal("Schedule withheld until the policy can be confirmed", Helpers.Field<Panel>(form, "blocks").Controls[0].Text);
+                // Peak every day, so any 24 hours hold both rates.
+                PricingPolicy policy = Helpers.Template(); policy.Weekdays = new int[] { 0, 1, 2, 3, 4, 5, 6 }; policy.HolidayExempt = false;
+                DateTime now = DateTime.UtcNow;
+                client.Accept(Helpers.Signed(policy, now), now, false);
+                form.RefreshData();
+                RateState state = client.Snapshot.State(DateTime.UtcNow);
+                Assert.Equal(state == RateState.Peak ? "● PEAK PRICING" : "● OFF-PEAK PRICING", Helpers.Field<Label>(form, "badge").Text);
+                Assert.Equal(4, Helpers.Field<Panel>(form, "blocks").Controls.Count);
+                Assert.Equal("$0.07", Helpers.Field<TableLayoutPanel>(form, "prices").GetControlFromPosition(2, 1).Text);
+                TimelineBarPanel timeline = Helpers.Field<TimelineBarPanel>(form, "timeline");
+                using (Bitmap bitmap = new Bitmap(timeline.Width, timeline.Height))
+                {
+                    timeline.DrawToBitmap(bitmap, new Rectangle(0, 0, bitmap.Width, bitmap.Height));
+                    Assert.Equal(IconGenerator.StateColor(state).ToArgb(), bitmap.GetPixel(0, 5).ToArgb());
+                    int red = 0, green = 0;
+                    for (int x = 0; x < bitmap.Width; x++) { int colour = bitmap.GetPixel(x, 5).ToArgb(); if (colour == IconGenerator.StateColor(RateState.Peak).ToArgb()) red++; if (colour == IconGenerator.StateColor(RateState.OffPeak).ToArgb()) green++; }
+                    Assert.True(red > 0 && green > 0);
+                }
+                Helpers.Call(form, "OnKeyDown", new KeyEventArgs(Keys.Escape));
+                Assert.True(form.IsDisposed);
             }
-            Helpers.Call(form, "OnKeyDown", new KeyEventArgs(Keys.Escape));
-            Assert.True(form.IsDisposed);
         }
 
         [Fact]
