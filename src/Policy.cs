@@ -488,8 +488,8 @@ namespace DeepSeekTray
                     {
                         HttpWebResponse response = exception.Response as HttpWebResponse;
                         // Any WebException other than 304 is rethrown to the outer handler as
-                        // unavailable.
-                        if (response == null || response.StatusCode != HttpStatusCode.NotModified) throw;
+                        // unavailable, its response closed first so the connection is not held.
+                        if (response == null || response.StatusCode != HttpStatusCode.NotModified) { if (exception.Response != null) exception.Response.Close(); throw; }
                         response.Dispose();
                         MarkUnchanged();
                     }

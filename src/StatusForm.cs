@@ -145,8 +145,10 @@ namespace DeepSeekTray
             transition.Text = state == RateState.Unknown ? "Current rate cannot be confirmed" : DeepSeekSchedule.GetStatus(snap.Policy, now).TransitionDescription;
             // The pending line shows only before the pending policy's effective time, and hides
             // itself once that moment passes.
-            pending.Visible = snap.Policy != null && snap.Policy.PendingPolicy != null && now < PricingPolicy.Utc(snap.Policy.PendingPolicy.EffectiveFromUtc);
-            pending.Text = pending.Visible ? "New pricing policy activates " + PricingPolicy.Utc(snap.Policy.PendingPolicy.EffectiveFromUtc).ToLocalTime().ToString("f") : "";
+            // Visible reads false while the form is hidden, so the text follows the computed value.
+            bool showPending = snap.Policy != null && snap.Policy.PendingPolicy != null && now < PricingPolicy.Utc(snap.Policy.PendingPolicy.EffectiveFromUtc);
+            pending.Visible = showPending;
+            pending.Text = showPending ? "New pricing policy activates " + PricingPolicy.Utc(snap.Policy.PendingPolicy.EffectiveFromUtc).ToLocalTime().ToString("f") : "";
             timeline.Snapshot = snap; timeline.Invalidate(); legend.Text = state == RateState.Flat ? "Blue: standard pricing · No scheduled discount" : "Green: off-peak · Red: peak · Blue: flat · Amber: unknown";
             string key = (policy == null ? "none" : policy.PolicyId) + snap.SelectedModel + state.ToString();
             if (key != priceKey)
@@ -231,6 +233,7 @@ namespace DeepSeekTray
                 if (ownedIcon != null) { ownedIcon.Dispose(); ownedIcon = null; }
                 bold.Dispose();
                 title.Dispose();
+                Font.Dispose();
             }
             else { base.Dispose(disposing); }
         }

@@ -90,7 +90,7 @@ namespace DeepSeekTray
         private void CheckPolicy()
         {
             nextCheck = DateTime.UtcNow.AddHours(1);
-            client.Refresh(); UpdateStatus(false);
+            client.Refresh(); UpdateStatus(true);
         }
 
         private void UpdateStatus(bool notify)
