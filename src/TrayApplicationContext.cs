@@ -84,7 +84,7 @@ namespace DeepSeekTray
         {
             // PowerModeChanged arrives on a system thread, so the check after resume is marshalled
             // to the UI thread.
-            if (e.Mode == PowerModes.Resume) { Dispatch(new Action(CheckPolicy)); }
+            if (e.Mode == PowerModes.Resume) { Dispatch(CheckPolicy); }
         }
 
         private void CheckPolicy()
