@@ -93,8 +93,7 @@ namespace DeepSeekTray
             prices.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 46)); prices.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 27)); prices.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 27));
             note = Label("", Font, 72);
             LinkLabel source = new LinkLabel(); source.Text = "View official DeepSeek pricing"; source.AutoSize = true; source.LinkColor = Color.LightSkyBlue; source.Margin = new Padding(0,4,0,12);
-            // Mono on Linux no longer hands a URL to the desktop's opener, so xdg-open is asked next.
-            source.LinkClicked += delegate { try { Process.Start("https://api-docs.deepseek.com/quick_start/pricing/"); } catch { try { Process.Start("xdg-open", "https://api-docs.deepseek.com/quick_start/pricing/"); } catch { } } };
+            source.LinkClicked += delegate { OpenPricingPage(); };
             body.Controls.Add(clock); body.Controls.Add(transition); body.Controls.Add(pending);
             body.Controls.Add(Label("Next 24 hours · local clock labels", bold, 30)); body.Controls.Add(timeline); body.Controls.Add(legend);
             body.Controls.Add(Label("Upcoming peak pricing windows", bold, 32)); body.Controls.Add(blocks);
@@ -113,6 +112,14 @@ namespace DeepSeekTray
             // 5-second tick.
             refreshTimer.Interval = 5000; refreshTimer.Tick += delegate { RefreshData(); }; refreshTimer.Start(); RefreshData();
         }
+        /// <summary>
+        /// Mono on Linux no longer hands a URL to the desktop's opener, so xdg-open is asked next.
+        /// </summary>
+        public static void OpenPricingPage()
+        {
+            try { Process.Start("https://api-docs.deepseek.com/quick_start/pricing/"); } catch { try { Process.Start("xdg-open", "https://api-docs.deepseek.com/quick_start/pricing/"); } catch { } }
+        }
+
         private Label Label(string text, Font font, int height)
         {
             return new Label { Text = text, Font = font, AutoSize = false, Height = height, Dock = DockStyle.Top, ForeColor = Color.LightGray, Margin = new Padding(0, 0, 0, 4) };

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -47,8 +46,7 @@ namespace DeepSeekTray
             menu.Items.Add(check);
             startup = new ToolStripMenuItem("Start with Windows", null, ToggleStartup) { Checked = IsStartupEnabled() };
             menu.Items.Add(startup);
-            // Mono on Linux no longer hands a URL to the desktop's opener, so xdg-open is asked next.
-            menu.Items.Add("View official DeepSeek pricing", null, delegate { try { Process.Start("https://api-docs.deepseek.com/quick_start/pricing/"); } catch { try { Process.Start("xdg-open", "https://api-docs.deepseek.com/quick_start/pricing/"); } catch { } } });
+            menu.Items.Add("View official DeepSeek pricing", null, delegate { StatusForm.OpenPricingPage(); });
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("Exit DeepSeek Primetime", null, delegate { ExitThread(); });
             notifyIcon.ContextMenuStrip = menu;
