@@ -310,7 +310,12 @@ namespace DeepSeekTray
         /// </summary>
         public bool IsChecking { get { return Interlocked.CompareExchange(ref busy, 0, 0) != 0; } }
 
-        public PolicyClient() : this(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DeepSeekPrimetime"), ReadPublicKey(), Environment.GetEnvironmentVariable("DEEPSEEK_PRIMETIME_FEED_URL") ?? FeedUrl) { }
+        /// <summary>
+        /// The cache, the model choice and the instance lock live here.
+        /// </summary>
+        public static string DataFolder { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DeepSeekPrimetime"); } }
+
+        public PolicyClient() : this(DataFolder, ReadPublicKey(), Environment.GetEnvironmentVariable("DEEPSEEK_PRIMETIME_FEED_URL") ?? FeedUrl) { }
         public PolicyClient(string directory, string key, string url)
         {
             cachePath = Path.Combine(directory, "policy.json");

@@ -36,7 +36,7 @@ namespace DeepSeekTray
         /// </summary>
         private static FileStream LockInstance()
         {
-            string directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DeepSeekPrimetime");
+            string directory = PolicyClient.DataFolder;
             FileStream stream = null;
             try { Directory.CreateDirectory(directory); stream = new FileStream(Path.Combine(directory, "instance.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite); stream.Lock(0, 1); return stream; }
             catch (IOException) { if (stream != null) { stream.Dispose(); } return null; }
